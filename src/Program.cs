@@ -11,7 +11,7 @@ namespace VSToolboxInstaller
     class Program : IOleMessageFilter
     {
         private static string tabName = "Measurement Studio";
-        private static string vsDTE = "VisualStudio.DTE.8.0";
+        private static string vsDTE = Environment.GetEnvironmentVariable("VSDTE") ?? "VisualStudio.DTE.8.0";
 
         [DllImport("ole32.dll")]
         private static extern int CoRegisterMessageFilter(IOleMessageFilter newFilter, out IOleMessageFilter oldFilter);
@@ -62,7 +62,7 @@ namespace VSToolboxInstaller
         void InstallControl()
         {
             // Create an instance of Visual Studio 2005
-            Type TypeName = Type.GetTypeFromProgID(vsDTE);
+            Type TypeName = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
             // Starting the environment by ProgID launches a separate background process, so every
             // later automation call crosses process boundaries and depends on the message filter
             // registered in Main.
@@ -180,7 +180,7 @@ namespace VSToolboxInstaller
             }
 
             // Create an instance of Visual Studio 2005
-            Type TypeName = Type.GetTypeFromProgID(vsDTE);
+            Type TypeName = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
             DTE objApp = (DTE)Activator.CreateInstance(TypeName, true);
 
             //Get the toolbox window
