@@ -28,7 +28,7 @@ namespace VisualStudio
     {
         public override MarshalByRefObject CreateInstance(Type serverType)
         {
-            return (MarshalByRefObject)Stand.Wrap(new Environment());
+            return (MarshalByRefObject)Stand.Wrap(new Studio());
         }
     }
 
@@ -79,7 +79,7 @@ namespace VisualStudio
     /// <summary>
     /// The environment, its solution and its windows, of which only the toolbox is there.
     /// </summary>
-    class Environment
+    class Studio
     {
         public int LocaleID
         {
@@ -143,7 +143,7 @@ namespace VisualStudio
     {
         static string FileName
         {
-            get { return System.Environment.GetEnvironmentVariable("VSTOOLBOX"); }
+            get { return Environment.GetEnvironmentVariable("VSTOOLBOX"); }
         }
 
         public static List<string> Read()
