@@ -70,7 +70,10 @@ namespace VSToolboxInstaller
 
             //Create a C# project and insert the controls
             //Get path of temporary directory where we would create a C# Project
-            string filename = System.IO.Path.GetFileNameWithoutExtension(System.IO.Path.GetTempFileName());
+            string tempFile = System.IO.Path.GetTempFileName();
+            string filename = System.IO.Path.GetFileNameWithoutExtension(tempFile);
+            // Only the unique name is wanted, so the empty file made for it goes at once.
+            System.IO.File.Delete(tempFile);
             string tempDirPath = String.Format(@"{0}{1}", System.IO.Path.GetTempPath(), filename);
 
             //Get the C# template file path and instantiate a project
