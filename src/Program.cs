@@ -67,30 +67,31 @@ namespace VSToolboxInstaller
             // later automation call crosses process boundaries and depends on the message filter
             // registered in Main.
             DTE objApp = (DTE)Activator.CreateInstance(TypeName, true);
+            try
+            {
+                //Create a C# project and insert the controls
+                //Get path of temporary directory where we would create a C# Project
+                string tempFile = System.IO.Path.GetTempFileName();
+                string filename = System.IO.Path.GetFileNameWithoutExtension(tempFile);
+                // Only the unique name is wanted, so the empty file made for it goes at once.
+                System.IO.File.Delete(tempFile);
+                string tempDirPath = String.Format(@"{0}{1}", System.IO.Path.GetTempPath(), filename);
 
-            //Create a C# project and insert the controls
-            //Get path of temporary directory where we would create a C# Project
-            string tempFile = System.IO.Path.GetTempFileName();
-            string filename = System.IO.Path.GetFileNameWithoutExtension(tempFile);
-            // Only the unique name is wanted, so the empty file made for it goes at once.
-            System.IO.File.Delete(tempFile);
-            string tempDirPath = String.Format(@"{0}{1}", System.IO.Path.GetTempPath(), filename);
+                //Get the C# template file path and instantiate a project
+                Solution2 soln = objApp.Solution as Solution2;
+                // The template path includes the environment's locale ID, so it resolves only when a
+                // template for that locale is installed.
+                string path = soln.GetProjectTemplate(@"Windows\" + objApp.LocaleID + @"\WindowsApplication.zip", "CSharp");
+                // A solution with a project must be open before the toolbox will accept .NET
+                // components, so a throwaway Windows Application project is created in a fresh temp
+                // folder only to host the toolbox changes.
+                soln.AddFromTemplate(path, tempDirPath, "dummyproj", false);
 
-            //Get the C# template file path and instantiate a project
-            Solution2 soln = objApp.Solution as Solution2;
-            // The template path includes the environment's locale ID, so it resolves only when a
-            // template for that locale is installed.
-            string path = soln.GetProjectTemplate(@"Windows\" + objApp.LocaleID + @"\WindowsApplication.zip", "CSharp");
-            // A solution with a project must be open before the toolbox will accept .NET
-            // components, so a throwaway Windows Application project is created in a fresh temp
-            // folder only to host the toolbox changes.
-            soln.AddFromTemplate(path, tempDirPath, "dummyproj", false);
+                //Get the toolbox window
+                Window window = objApp.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                ToolBox objToolBox = (ToolBox)window.Object;
 
-            //Get the toolbox window
-            Window window = objApp.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
-            ToolBox objToolBox = (ToolBox)window.Object;
-
-            //Get the tab of interest
+                //Get the tab of interest
                 ToolBoxTab objTab = null;
                 try
                 {
@@ -156,9 +157,12 @@ namespace VSToolboxInstaller
 
                 //Close the solution
                 objApp.Solution.Close(false);
-
+            }
+            finally
+            {
                 //Release Visual Studio instance as a COM object
                 Marshal.ReleaseComObject(objApp);
+            }
         }
 
         void UninstallControl()
@@ -185,38 +189,42 @@ namespace VSToolboxInstaller
             // Create an instance of Visual Studio 2005
             Type TypeName = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
             DTE objApp = (DTE)Activator.CreateInstance(TypeName, true);
-
-            //Get the toolbox window
-            Window window = objApp.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
-            ToolBox objToolBox = (ToolBox)window.Object;
-
-            //Get the tab of interest
             try
             {
-                // A missing tab throws ArgumentException, which means there is nothing to remove.
-                ToolBoxTab objTab = objToolBox.ToolBoxTabs.Item(tabName);
+                //Get the toolbox window
+                Window window = objApp.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                ToolBox objToolBox = (ToolBox)window.Object;
 
-                //Activate the tab
-                objTab.Activate();
-
-                //Iterate through all the components in the tab
-                foreach (ToolBoxItem item in objTab.ToolBoxItems)
+                //Get the tab of interest
+                try
                 {
-                    if (item.Name == "ImageViewer")
+                    // A missing tab throws ArgumentException, which means there is nothing to remove.
+                    ToolBoxTab objTab = objToolBox.ToolBoxTabs.Item(tabName);
+
+                    //Activate the tab
+                    objTab.Activate();
+
+                    //Iterate through all the components in the tab
+                    foreach (ToolBoxItem item in objTab.ToolBoxItems)
                     {
-                        item.Delete();
-                        // Only the first matching item is deleted. Stopping after deleting also
-                        // avoids continuing to enumerate a collection that has just changed.
-                        break;
+                        if (item.Name == "ImageViewer")
+                        {
+                            item.Delete();
+                            // Only the first matching item is deleted. Stopping after deleting also
+                            // avoids continuing to enumerate a collection that has just changed.
+                            break;
+                        }
                     }
                 }
+
+                catch (ArgumentException)
+                {}
             }
-
-            catch (ArgumentException)
-            {}
-
-            //Release Visual Studio instance as a COM object
-            Marshal.ReleaseComObject(objApp);
+            finally
+            {
+                //Release Visual Studio instance as a COM object
+                Marshal.ReleaseComObject(objApp);
+            }
         }
 
         void Register()
