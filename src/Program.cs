@@ -88,7 +88,7 @@ namespace VSToolboxInstaller
                 soln.AddFromTemplate(path, tempDirPath, "dummyproj", false);
 
                 //Get the toolbox window
-                Window window = objApp.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                Window window = objApp.Windows.Item(Constants.vsWindowKindToolbox);
                 ToolBox objToolBox = (ToolBox)window.Object;
 
                 //Get the tab of interest
@@ -192,7 +192,7 @@ namespace VSToolboxInstaller
             try
             {
                 //Get the toolbox window
-                Window window = objApp.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                Window window = objApp.Windows.Item(Constants.vsWindowKindToolbox);
                 ToolBox objToolBox = (ToolBox)window.Object;
 
                 //Get the tab of interest
