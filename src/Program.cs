@@ -62,11 +62,11 @@ namespace VSToolboxInstaller
         void InstallControl()
         {
             // Create an instance of Visual Studio 2005
-            Type TypeName = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
+            Type dteType = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
             // Starting the environment by ProgID launches a separate background process, so every
             // later automation call crosses process boundaries and depends on the message filter
             // registered in Main.
-            DTE objApp = (DTE)Activator.CreateInstance(TypeName, true);
+            DTE objApp = (DTE)Activator.CreateInstance(dteType, true);
             try
             {
                 //Create a C# project and insert the controls
@@ -134,25 +134,25 @@ namespace VSToolboxInstaller
                     //Add the reference to NationalInstruments.Vision.Common.dll
 
                     string vsVersion = "2005";
-                    string path1 = "c:\\Program Files\\National Instruments\\MeasurementStudioVS" + vsVersion + "\\DotNET\\Assemblies\\Current\\";
+                    string assembliesFolder = "c:\\Program Files\\National Instruments\\MeasurementStudioVS" + vsVersion + "\\DotNET\\Assemblies\\Current\\";
 
                     try
                     {
                         // A registry entry, when present, overrides the default install path. A
                         // missing key, or a read that throws, leaves the default in place.
-                        using (RegistryKey k1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\NIVisionAssembly" + vsVersion))
+                        using (RegistryKey assemblyFolderKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\NIVisionAssembly" + vsVersion))
                         {
-                            if (k1 != null)
+                            if (assemblyFolderKey != null)
                             {
                                 // The key's default (unnamed) value holds the assemblies folder.
-                                path1 = (string)k1.GetValue(null);
+                                assembliesFolder = (string)assemblyFolderKey.GetValue(null);
                             }
                         }
                     }
                     catch (Exception)
                     {}
 
-                    objTab.ToolBoxItems.Add("ImageViewer", System.IO.Path.Combine(path1, "NationalInstruments.Vision.Common.dll"), vsToolBoxItemFormat.vsToolBoxItemFormatDotNETComponent);
+                    objTab.ToolBoxItems.Add("ImageViewer", System.IO.Path.Combine(assembliesFolder, "NationalInstruments.Vision.Common.dll"), vsToolBoxItemFormat.vsToolBoxItemFormatDotNETComponent);
                 }
 
                 //Close the solution
@@ -171,24 +171,24 @@ namespace VSToolboxInstaller
 
             // If this key exists, a separate installer registered the control and will remove it
             // itself, so the toolbox is left untouched.
-            RegistryKey regKey3 = null;
+            RegistryKey assemblyFolderKey = null;
             try
             {
-                regKey3 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\NIVisionAssembly" + vsVersion);
+                assemblyFolderKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework\AssemblyFolders\NIVisionAssembly" + vsVersion);
             }
             catch (Exception)
             {}
 
             // if AssemblyFolders registry value exists, control was installed via MSI so let MSI uninstall it
-            if (regKey3 != null)
+            if (assemblyFolderKey != null)
             {
-                regKey3.Close();
+                assemblyFolderKey.Close();
                 return;
             }
 
             // Create an instance of Visual Studio 2005
-            Type TypeName = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
-            DTE objApp = (DTE)Activator.CreateInstance(TypeName, true);
+            Type dteType = Type.GetType(vsDTE) ?? Type.GetTypeFromProgID(vsDTE);
+            DTE objApp = (DTE)Activator.CreateInstance(dteType, true);
             try
             {
                 //Get the toolbox window
