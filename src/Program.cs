@@ -229,18 +229,16 @@ namespace VSToolboxInstaller
 
         void Register()
         {
-            IOleMessageFilter newFilter = this;
             IOleMessageFilter oldFilter = null;
             // The previous filter is not kept, so Revoke restores no filter rather than whatever
             // was registered before.
-            CoRegisterMessageFilter(newFilter, out oldFilter);
+            CoRegisterMessageFilter(this, out oldFilter);
         }
 
         void Revoke()
         {
-            IOleMessageFilter newFilter = null;
             IOleMessageFilter oldFilter = null;
-            CoRegisterMessageFilter(newFilter, out oldFilter);
+            CoRegisterMessageFilter(null, out oldFilter);
         }
 
         #region IOleMessageFilter Members
